@@ -127,7 +127,7 @@ internal sealed class LauncherContext : ApplicationContext
         {
             // A new session from the client to this endpoint and port counts as an edge and starts
             // a fresh check.
-            if (edges.Observe(OwnedConnection.Sessions(child.Id, IPAddress.Parse("203.0.113.10"), 4333)))
+            if (edges.Observe(OwnedConnection.Sessions(child.Id, IPAddress.Parse(System.Configuration.ConfigurationManager.AppSettings["ServerAddress"] ?? "203.0.113.10"), 4333)))
             {
                 BeginCheck(false);
             }

@@ -101,6 +101,10 @@ internal static class NativeRuntime
                     {
                         return true;
                     }
+                    catch (InvalidDataException)
+                    {
+                        return true;
+                    }
                 }
             }
         }
