@@ -13,9 +13,8 @@ internal static class Program
     [STAThread]
     private static void Main()
     {
-        Application.EnableVisualStyles();
-        Application.SetCompatibleTextRenderingDefault(false);
-        bool automatic = !string.Equals(Path.GetFileNameWithoutExtension(Application.ExecutablePath), "Actualizeaza-MelroVio", StringComparison.OrdinalIgnoreCase);
-        Application.Run(new LauncherContext(AppDomain.CurrentDomain.BaseDirectory, automatic));
+        string program = Application.ExecutablePath;
+        bool automatic = !string.Equals(Path.GetFileNameWithoutExtension(program), "Actualizeaza-MelroVio", StringComparison.OrdinalIgnoreCase);
+        Application.Run(new LauncherContext(Path.GetDirectoryName(program)!, automatic));
     }
 }

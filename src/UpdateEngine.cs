@@ -64,13 +64,14 @@ internal sealed class UpdateEngine
         Directory.CreateDirectory(staging);
         for (int i = 0; i < plan.Files.Count; i++)
         {
+            string staged = Path.Combine(staging, i.ToString());
             progress("Se descarcă " + plan.Files[i].Key + " (" + (i + 1) + " din " + plan.Files.Count + ")…");
             using (Stream download = source.Open(plan.Files[i].Key))
-            using (FileStream staged = File.Create(Path.Combine(staging, i.ToString())))
+            using (FileStream target = File.Create(staged))
             {
-                download.CopyTo(staged);
+                download.CopyTo(target);
             }
-            if (!string.Equals(Hash(File.OpenRead(Path.Combine(staging, i.ToString()))), plan.Files[i].Value, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(Hash(File.OpenRead(staged)), plan.Files[i].Value, StringComparison.OrdinalIgnoreCase))
             {
                 throw new InvalidDataException("Fișierul " + plan.Files[i].Key + " descărcat nu corespunde. Nu s-a instalat nimic.");
             }
