@@ -42,14 +42,13 @@ internal sealed class UpdatePrompt : Form
         Defer.AccessibleName = Defer.Text.Replace("&", "");
         Defer.DialogResult = DialogResult.No;
         Defer.AutoSize = true;
-        Defer.TabIndex = 1;
         Restart.Text = "Actualizează și &repornește acum";
         Restart.AccessibleName = "Actualizează și repornește acum";
         Restart.DialogResult = DialogResult.Retry;
         Restart.AutoSize = true;
         Restart.TabIndex = 1;
         Restart.Visible = nativeRunning;
-        // Restart sits between Confirm and Defer, so Defer moves to tab 2 after Restart takes 1.
+        // Restart sits between Confirm and Defer, so Defer takes tab 2 after Restart.
         Defer.TabIndex = 2;
         actions.Controls.Add(Confirm);
         actions.Controls.Add(Restart);
