@@ -46,7 +46,7 @@ internal sealed class UpdaterForm : Form
         };
         layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-        for (int row = 2; row < 6; row++) { layout.RowStyles.Add(new RowStyle(SizeType.AutoSize)); }
+        for (int row = 2; row < layout.RowCount; row++) { layout.RowStyles.Add(new RowStyle(SizeType.AutoSize)); }
         Label intro = new()
         {
             AutoSize = true,
