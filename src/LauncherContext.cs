@@ -148,8 +148,6 @@ internal sealed class LauncherContext : ApplicationContext
                 if (explicitForm is null) { Finish(); }
                 return;
             }
-            bool keepVisibleUntilStarted = explicitForm is not null;
-            Action recover = engine.RecoverInstalled;
             Action start = () =>
             {
                 string client = NativeRuntime.ClientPath(root);
@@ -160,7 +158,7 @@ internal sealed class LauncherContext : ApplicationContext
             };
             // The guard runs recovery of installed files before starting the client, and keeps the
             // explicit form visible until the start succeeds.
-            NativeLaunchGuard.Run(keepVisibleUntilStarted, recover, start);
+            NativeLaunchGuard.Run(explicitForm is not null, engine.RecoverInstalled, start);
         }
         catch (Exception ex)
         {
